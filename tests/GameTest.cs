@@ -34,7 +34,7 @@ public abstract class GameTest : IDisposable
         player = Host.Load();
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Console.SetOut(console);
         foreach (KeyValuePair<FieldInfo, object> setting in settings) setting.Key.SetValue(null, setting.Value);
