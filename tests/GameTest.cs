@@ -19,7 +19,6 @@ public abstract class GameTest : IDisposable
     private static readonly Dictionary<FieldInfo, object> settings = new Dictionary<FieldInfo, object>();
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
-    protected readonly RigManager player;
 
     protected GameTest()
     {
@@ -31,7 +30,7 @@ public abstract class GameTest : IDisposable
                 settings[field] = field.GetValue(null);
         }
         Console.SetOut(log);
-        player = Host.Load();
+        Host.Load();
     }
 
     public virtual void Dispose()
@@ -41,6 +40,8 @@ public abstract class GameTest : IDisposable
     }
 
     protected string Log => log.ToString();
+
+    protected static RigManager player => BoneLib.Player.RigManager;
 
     // The mod's own state, read where it keeps it.
     protected static T Field<T>(object owner, string name) =>
