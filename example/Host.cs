@@ -13,7 +13,7 @@ namespace ValvaRel.Example;
 // over a floor, the player standing in it) and runs the frame loop. The tests build their levels with it too.
 public static class Host
 {
-    public const float Step = 1f / 64f;   // a power of two: the clock adds up exactly
+    public const float Step = 1f / 128f;   // a power of two: the clock adds up exactly
     public const float Surface = 8f;    // the water's top; its floor is at 0
 
     public static MelonMod Mod { get; private set; }
@@ -111,7 +111,7 @@ public static class Host
         return rb;
     }
 
-    // Frames at 64 a second, as the game runs them: FixedUpdate and the physics step, then Update and LateUpdate.
+    // Frames at 128 a second, as the game runs them: FixedUpdate and the physics step, then Update and LateUpdate.
     // Stops early, and says so, once the condition holds.
     public static bool Run(float seconds, Func<bool> until = null)
     {

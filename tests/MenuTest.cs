@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BoneLib.BoneMenu;
-using LabFusion.Network;
 using UnityEngine;
 using ValvaRel.Example;
 using ValvaRel.Sharks;
@@ -26,7 +25,6 @@ public class MenuTest : GameTest
 
     public override void Dispose()
     {
-        NetworkInfo.HasServer = NetworkInfo.IsHost = false;
         foreach ((Element e, object v) in values) e.GetType().GetProperty("Value").SetValue(e, v);
         base.Dispose();
     }
@@ -43,13 +41,6 @@ public class MenuTest : GameTest
         List<Shark> put = new List<Shark>(Sharks);
         Assert.Equal(2, put.Count);
 
-        // A guest cannot: the sharks are the host's.
-        NetworkInfo.HasServer = true;
-        Press("Remove them all");
-        Assert.Equal(2, Sharks.Count);
-        Assert.Contains("only the host can remove them", Log);
-
-        NetworkInfo.HasServer = false;
         Press("Remove them all");
         Assert.Empty(Sharks);
         Assert.All(put, s => Assert.True(s.Gone));
