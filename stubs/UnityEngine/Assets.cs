@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's meshes, materials, textures, renderers, particles and audio (a plain
 // stand-in of the engine, see README): holders of what is set on them. Nothing is drawn or heard: a
 // particle system counts the particles emitted, an audio source keeps the clip it last played, a texture
-// read from a PNG keeps its size and bytes.
+// read from a PNG takes its size.
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -31,8 +31,6 @@ namespace UnityEngine
         public Vector2[] uv = new Vector2[0];
         public BoneWeight[] boneWeights = new BoneWeight[0];
         public Matrix4x4[] bindposes = new Matrix4x4[0];
-        public Bounds bounds;
-        public bool hasTangents;
 
         public int subMeshCount
         {
@@ -50,20 +48,8 @@ namespace UnityEngine
             submeshes[submesh] = triangles;
         }
 
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
-
-        public void RecalculateBounds()
-        {
-            bounds = new Bounds(Vector3.zero, Vector3.zero);
-            for (int i = 0; i < vertices.Length; i++)
-            {
-                Bounds point = new Bounds(vertices[i], vertices[i]);
-                if (i == 0) bounds = point;
-                else bounds.Encapsulate(point);
-            }
-        }
-
-        public void RecalculateTangents() { hasTangents = true; }
+        public void RecalculateBounds() { }
+        public void RecalculateTangents() { }
     }
 
     public class Shader : Object
@@ -118,26 +104,21 @@ namespace UnityEngine
     public class Texture2D : Object
     {
         public int width, height;
-        public bool linear;
         public TextureWrapMode wrapMode;
-        internal byte[] encoded;
-        private readonly Dictionary<int, Color> pixels = new Dictionary<int, Color>();
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
             this.width = width;
             this.height = height;
-            this.linear = linear;
         }
 
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels.TryGetValue(y * width + x, out Color c) ? c : Color.white;
+        public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
     }
 
     public static class ImageConversion
     {
-        // Takes a PNG's size from its header and keeps its bytes; anything that is not a PNG is refused.
+        // Takes a PNG's size from its header; anything that is not a PNG is refused.
         public static bool LoadImage(Texture2D texture, byte[] data, bool markNonReadable)
         {
             byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -146,7 +127,6 @@ namespace UnityEngine
                 if (data[i] != signature[i]) return false;
             texture.width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
             texture.height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
-            texture.encoded = data;
             return true;
         }
     }
@@ -156,8 +136,6 @@ namespace UnityEngine
         public int samples, channels, frequency;
         private float[] data = new float[0];
 
-        public float length => frequency == 0 ? 0f : (float)samples / frequency;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -166,12 +144,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             System.Array.Copy(values, 0, data, offsetSamples * channels, System.Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            System.Array.Copy(data, offsetSamples * channels, values, 0, System.Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -256,7 +228,6 @@ namespace UnityEngine
     {
         // Particles emitted since the system was made; nothing is simulated.
         public int particleCount;
-        public bool isPlaying = true;
         public readonly MainModule main = new MainModule();
         public readonly ShapeModule shape = new ShapeModule();
         public readonly EmissionModule emission = new EmissionModule();
@@ -269,8 +240,8 @@ namespace UnityEngine
             if (g.GetComponent<ParticleSystemRenderer>() == null) g.AddComponent<ParticleSystemRenderer>();
         }
 
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        public void Play() { }
+        public void Stop() { }
         public void Emit(int count) { particleCount += count; }
 
         public struct MinMaxCurve

@@ -61,7 +61,6 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -294,11 +293,6 @@ namespace UnityEngine
             return r;
         }
 
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-
         // The inverse of an affine matrix (rotation, scale and translation), which is what TRS makes.
         public Matrix4x4 inverse
         {
@@ -348,8 +342,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds other) { min = Vector3.Min(min, other.min); max = Vector3.Max(max, other.max); }
 
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-
-        public bool Contains(Vector3 p) => ClosestPoint(p) == p;
     }
 
     // One generator for the whole game; InitState makes a run repeatable.
