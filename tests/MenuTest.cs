@@ -15,17 +15,18 @@ namespace ValvaRel.Tests;
 // elements keep their own values: each is put back after the test.
 public class MenuTest : GameTest
 {
-    private readonly List<(Element, object)> values = new List<(Element, object)>();
+    private readonly List<(Element, PropertyInfo, object)> values = new List<(Element, PropertyInfo, object)>();
 
     public MenuTest()
     {
         foreach (Element e in Host.Menu<Page>("Shark").Elements)
-            if (e.GetType().GetProperty("Value") is PropertyInfo p) values.Add((e, p.GetValue(e)));
+            if (e.GetType().GetProperty("Value") is PropertyInfo p)
+                values.Add((e, p.DeclaringType.GetProperty("Value"), p.GetValue(e)));
     }
 
     public override void Dispose()
     {
-        foreach ((Element e, object v) in values) e.GetType().GetProperty("Value").SetValue(e, v);
+        foreach ((Element e, PropertyInfo p, object v) in values) p.SetValue(e, v);
         base.Dispose();
     }
 

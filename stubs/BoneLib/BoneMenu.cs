@@ -73,53 +73,41 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public class IntElement : Element
+    // A number stepped up or down by its increment, within its range.
+    public class StepElement<T> : Element where T : IComparable<T>
     {
-        private readonly int increment, min, max;
-        private readonly Action<int> callback;
-        public int Value { get; private set; }
+        private readonly T up, down, min, max;
+        private readonly Func<T, T, T> add;
+        private readonly Action<T> callback;
+        public T Value { get; private set; }
 
-        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
+        protected StepElement(string name, Color color, T value, T up, T down, T min, T max, Func<T, T, T> add, Action<T> callback)
+            : base(name, color)
         {
             Value = value;
-            this.increment = increment;
-            this.min = min;
-            this.max = max;
-            this.callback = callback;
+            (this.up, this.down, this.min, this.max, this.add, this.callback) = (up, down, min, max, add, callback);
         }
 
-        public void Increment() => Step(increment);
-        public void Decrement() => Step(-increment);
+        public void Increment() => Step(up);
+        public void Decrement() => Step(down);
 
-        private void Step(int by)
+        private void Step(T by)
         {
-            Value = Math.Clamp(Value + by, min, max);
+            T next = add(Value, by);
+            Value = next.CompareTo(min) < 0 ? min : next.CompareTo(max) > 0 ? max : next;
             callback(Value);
         }
     }
 
-    public class FloatElement : Element
+    public class IntElement : StepElement<int>
     {
-        private readonly float increment, min, max;
-        private readonly Action<float> callback;
-        public float Value { get; private set; }
+        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback)
+            : base(name, color, value, increment, -increment, min, max, (a, b) => a + b, callback) { }
+    }
 
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
-        {
-            Value = value;
-            this.increment = increment;
-            this.min = min;
-            this.max = max;
-            this.callback = callback;
-        }
-
-        public void Increment() => Step(increment);
-        public void Decrement() => Step(-increment);
-
-        private void Step(float by)
-        {
-            Value = Math.Clamp(Value + by, min, max);
-            callback(Value);
-        }
+    public class FloatElement : StepElement<float>
+    {
+        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
+            : base(name, color, value, increment, -increment, min, max, (a, b) => a + b, callback) { }
     }
 }
