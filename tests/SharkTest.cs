@@ -71,6 +71,7 @@ public class SharkTest : GameTest
         Assert.True(Host.Run(30f, () => Health < 100f));
         Assert.Equal(75f, Health);
         Assert.Equal("Drag", State(shark));
+        Assert.Equal("bite1", shark.root.GetComponent<AudioSource>().lastPlayed.name);
         ConfigurableJoint jaws = shark.root.GetComponent<ConfigurableJoint>();
         Assert.True(jaws.connectedBody.transform.IsChildOf(player.transform));
 
