@@ -190,7 +190,7 @@ public class MenuTest : GameTest
         Assert.Equal("body_n", m.GetTexture("_BumpMap").name);
         Assert.Equal("body_e", m.GetTexture("_EmissionMap").name);
         Assert.Equal(Color.white, m.GetColor("_EmissionColor"));
-        Assert.True(m.IsKeywordEnabled("_EMISSION"));
+        Assert.True(m.IsKeywordEnabled("_EMISSION") && m.IsKeywordEnabled("_NORMALMAP") && m.IsKeywordEnabled("_METALLICSPECGLOSSMAP"));
         Assert.Same(materials, model.Materials());
 
         NpcAttachment blade = Assert.Single(model.attachments);
@@ -204,6 +204,6 @@ public class MenuTest : GameTest
         Assert.True(plain.Load());
         Material p = plain.Materials()[0];
         Assert.Equal((null, null, null), (p.GetTexture("_MetallicGlossMap"), p.GetTexture("_BumpMap"), p.GetTexture("_EmissionMap")));
-        Assert.False(p.IsKeywordEnabled("_EMISSION"));
+        Assert.False(p.IsKeywordEnabled("_EMISSION") || p.IsKeywordEnabled("_NORMALMAP") || p.IsKeywordEnabled("_METALLICSPECGLOSSMAP"));
     }
 }

@@ -157,6 +157,7 @@ public class NetTest : GameTest
         clouds = Blood;
         LoopbackNetwork.Deliver(blood);
         Assert.Equal(clouds + 45, Blood);
+        Assert.Equal(0.25f, Object.FindObjectsOfType<ParticleSystem>()[0].shape.radius);
     }
 
     [Fact]
@@ -200,6 +201,8 @@ public class NetTest : GameTest
         RelayedMessage ask = Events(SharkNet.PleaseSpawn).Single();
         Assert.Equal(BoneLib.Player.Head.position, Event(ask).point);
         Assert.Same(CommonMessageRoutes.ReliableToServer, ask.Route);
+        Spawnables.Spawn("Shark", shown.Position);   // the prop in the water asks the host too
+        Assert.Equal((2, shown), (Events(SharkNet.PleaseSpawn).Count, Assert.Single(Sharks)));
         Press("Remove them all");
         Assert.Contains("The sharks are the host's: only the host can remove them.", Log);
         Assert.Empty(Events(SharkNet.RemoveAll));

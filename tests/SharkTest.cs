@@ -40,6 +40,7 @@ public class SharkTest : GameTest
         Assert.InRange(at.y, 0f, Host.Surface);
         Assert.InRange(Mathf.Abs(at.x), 0f, 20f);
         Assert.Equal(1f, shark.root.transform.localScale.x);
+        Assert.Equal((10, 10), (shark.root.layer, Field<SharkAnimator>(shark, "animator").renderer.gameObject.layer));
 
         // Water 2 m deep takes a shark no taller than that.
         Host.Load(water: false);

@@ -150,7 +150,7 @@ namespace ValvaRel.Sharks
             this.size = size;
             // Layer is set on the root before the animator builds the model under it, so the model
             // is made on the same layer.
-            int layer = 1024;
+            int layer = 10;
             root = new GameObject("ValneLioShark");
             root.layer = layer;
             root.transform.SetPositionAndRotation(position, rotation);

@@ -43,7 +43,8 @@ namespace ValvaRel.Sharks
 				clouds.transform.position = position;
 				// The emit sphere has a floor of 0.02 so a zero or negative spread still gives a
 				// small cloud.
-				clouds.shape.radius = Mathf.Max(spread, 0.02f);
+				var shape = clouds.shape;
+				shape.radius = Mathf.Max(spread, 0.02f);
 
 				// Every spill adds its own particles, which live out their
 				// own lives up to the particle cap.

@@ -236,7 +236,7 @@ public static class SharkManager
         PropShell.Discard(prop);
 
         Pool pool = SharkWater.At(at);
-        if (pool != null) Spawn(pool, at, say: true);
+        if (pool != null && SharkNet.Decides) Spawn(pool, at, say: true);
         else SpawnNearPlayer(say: true);
     }
 

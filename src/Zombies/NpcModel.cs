@@ -213,10 +213,12 @@ namespace ValvaRel.Zombies
                 if (shineMaps[i] != null && m.HasProperty("_MetallicGlossMap"))
                 {
                     m.SetTexture("_MetallicGlossMap", shineMaps[i]);
+                    m.EnableKeyword("_METALLICSPECGLOSSMAP");
                 }
                 if (detailMaps[i] != null && m.HasProperty("_BumpMap"))
                 {
                     m.SetTexture("_BumpMap", detailMaps[i]);
+                    m.EnableKeyword("_NORMALMAP");
                 }
                 if (glowMaps[i] != null && m.HasProperty("_EmissionMap"))
                 {

@@ -229,7 +229,10 @@ namespace UnityEngine
         // Particles emitted since the system was made; nothing is simulated.
         public int particleCount;
         public readonly MainModule main = new MainModule();
-        public readonly ShapeModule shape = new ShapeModule();
+        // Like the engine's, the shape module is a copy that writes through to its system.
+        public ShapeModule shape => new ShapeModule(this);
+        private ParticleSystemShapeType shapeType;
+        private float shapeRadius = 1f;
         public readonly EmissionModule emission = new EmissionModule();
         public readonly SizeOverLifetimeModule sizeOverLifetime = new SizeOverLifetimeModule();
         public readonly ColorOverLifetimeModule colorOverLifetime = new ColorOverLifetimeModule();
@@ -272,10 +275,14 @@ namespace UnityEngine
             public int maxParticles = 1000;
         }
 
-        public class ShapeModule
+        public struct ShapeModule
         {
-            public ParticleSystemShapeType shapeType;
-            public float radius = 1f;
+            private readonly ParticleSystem system;
+
+            internal ShapeModule(ParticleSystem system) { this.system = system; }
+
+            public ParticleSystemShapeType shapeType { get => system.shapeType; set => system.shapeType = value; }
+            public float radius { get => system.shapeRadius; set => system.shapeRadius = value; }
         }
 
         public class EmissionModule
