@@ -217,10 +217,10 @@ namespace ValvaRel.Sharks
 				flag = flag,
 			};
 
-			// Kinds 4 and 6 go to the server; everything else goes out to
+			// Hurts and spawn requests go to the server; everything else goes out to
 			// the other clients.
-			var fromClient = kind == 4
-				|| kind == 6;
+			var fromClient = kind == SharkNet.Hurt
+				|| kind == SharkNet.PleaseSpawn;
 
 			MessageRelay.RelayModule<SharkEventMessage, SharkEventData>(evt,
 				fromClient ? CommonMessageRoutes.ReliableToServer : CommonMessageRoutes.ReliableToOtherClients);
