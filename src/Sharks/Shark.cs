@@ -625,7 +625,7 @@ namespace ValvaRel.Sharks
             if (!preyLocal)
             {
                 // The prey is on another machine; it takes the damage and the grip there.
-                SharkNet.SendEvent(1, netId, preyId, SharkManager.Damage, body.worldCenterOfMass, SharkManager.Grabs);
+                SharkNet.SendEvent(SharkNet.Bite, netId, preyId, SharkManager.Damage, body.worldCenterOfMass, SharkManager.Grabs);
                 if (SharkManager.Grabs)
                 {
                     HoldFromAfar();
@@ -640,7 +640,7 @@ namespace ValvaRel.Sharks
             }
             HurtPlayer(SharkManager.Damage);
             // Tells the other machines that a bite landed on the local player, so they show it.
-            SharkNet.SendEvent(7, netId, 0, 0f, body.worldCenterOfMass, false);
+            SharkNet.SendEvent(SharkNet.Blood, netId, 0, 0f, body.worldCenterOfMass, false);
             if (SharkManager.Grabs && TakeHold(body)) Enter(State.Drag);
             else
             {
@@ -772,7 +772,7 @@ namespace ValvaRel.Sharks
             if (remoteHold)
             {
                 remoteHold = false;
-                SharkNet.SendEvent(2, netId, 0, 0f, default, false);
+                SharkNet.SendEvent(SharkNet.Release, netId, 0, 0f, default, false);
             }
         }
 
@@ -1086,7 +1086,7 @@ namespace ValvaRel.Sharks
             if (puppet)
             {
                 // The machine running the shark applies the damage.
-                SharkNet.SendEvent(4, netId, 0, damage, point, false);
+                SharkNet.SendEvent(SharkNet.Hurt, netId, 0, damage, point, false);
                 return;
             }
             health -= damage;
@@ -1329,12 +1329,12 @@ namespace ValvaRel.Sharks
             SharkBlood.Spill(body.worldCenterOfMass, 55, 0.3f * size);
             if (!preyLocal)
             {
-                SharkNet.SendEvent(1, netId, preyId, SharkManager.Damage * 1.5f, body.worldCenterOfMass, SharkManager.Grabs);
+                SharkNet.SendEvent(SharkNet.Bite, netId, preyId, SharkManager.Damage * 1.5f, body.worldCenterOfMass, SharkManager.Grabs);
                 if (SharkManager.Grabs) HoldFromAfar();
                 return;
             }
             HurtPlayer(SharkManager.Damage * 1.5f);
-            SharkNet.SendEvent(7, netId, 0, 0f, body.worldCenterOfMass, false);
+            SharkNet.SendEvent(SharkNet.Blood, netId, 0, 0f, body.worldCenterOfMass, false);
             if (SharkManager.Grabs) TakeHold(body);
         }
 
