@@ -354,8 +354,8 @@ namespace ValvaRel.Sharks
             Vector3 between = (jawLower.position + jawUpper.position) * 0.5f;
             Vector3 dir = jawLower.up + jawUpper.up;
             dir = dir.sqrMagnitude > 0.01f ? dir.normalized : root.transform.forward;
-            // The 0.45 offset scales with size.
-            return between + dir * (0.45f * size);
+            // The offset scales with size.
+            return between + dir * (MouthAhead * size);
         }
 
         private void Enter(State next)
@@ -601,7 +601,7 @@ namespace ValvaRel.Sharks
             biteWeight = 1f;
             // The frame advances at 30 fps, times bite speed. Once it reaches the snap frame it
             // stays there, and the bite is resolved only once.
-            biteFrame += 30f * SharkManager.BiteSpeed * dt;
+            biteFrame += BiteFps * SharkManager.BiteSpeed * dt;
             if (biteFrame < biteSnap) return;
             biteFrame = biteSnap;
             if (biteLanded) return;
@@ -671,7 +671,7 @@ namespace ValvaRel.Sharks
             try
             {
                 Vector3 from = root.transform.forward;
-                var gone = new System.Collections.Generic.List<Rigidbody>();
+                var gone = new List<Rigidbody>();
                 int broke = SharkRaft.TearOff(piece, gone);
                 float push = SharkManager.RaftForce * Mathf.Max(size, 0.5f) * strength;
                 // A piece that stayed whole (no joints torn) is thrown higher: 4.5 upward instead
@@ -837,7 +837,7 @@ namespace ValvaRel.Sharks
             if (state == State.Drag)
             {
                 biteWeight = 1f;
-                biteFrame += 30f * dt;
+                biteFrame += BiteFps * dt;
                 // While dragging, the bite clip loops between the hold frames, carrying over any
                 // overshoot.
                 if (biteFrame > biteHoldTo) biteFrame = biteHoldFrom + (biteFrame - biteHoldTo);
@@ -861,7 +861,7 @@ namespace ValvaRel.Sharks
             // to cruise below 2.8, so the clip does not flicker.
             bool hurry = animator.Swimming == "chase" ? speed > 2.8f : speed > DragSpeed;
             animator.Swim(hurry ? "chase" : "cruise", 0.6f);
-            float tailRate = hurry ? speed / 6f : speed / 1.6f;
+            float tailRate = hurry ? speed / ChaseAnimSpeed : speed / CruiseAnimSpeed;
             animator.Update(dt, Mathf.Clamp(tailRate, 0.55f, 2.2f));
         }
 
