@@ -295,10 +295,10 @@ namespace ValvaRel.Sharks
                 if (!PlayerParts(candidate.rig.physicsRig, out Rigidbody torso, out Rigidbody feet)) continue;
                 // Players count only while their pelvis is inside the pool.
                 if (!pool.Holds(feet.position, 0f)) continue;
-                // The current prey's squared distance is scaled by HeadRadius (0.4), so a new
+                // The current prey's squared distance is scaled by 0.4, so a new
                 // player has to be more than about 1.58 times closer to take over.
                 float d = (feet.position - here).sqrMagnitude
-                    * (candidate.rig == preyRig ? HeadRadius : 1f);
+                    * (candidate.rig == preyRig ? 0.4f : 1f);
                 if (d >= best) continue;
                 best = d; who = candidate; body = torso; legs = feet;
             }
@@ -417,9 +417,8 @@ namespace ValvaRel.Sharks
                     home = target;
                     Circle(here, target);
                     if (TrySpyhop(here, target, inState)) break;
-                    // HandHitSpeed times size is used here as a distance: a target that close is
-                    // charged at once.
-                    if ((target - here).magnitude < HandHitSpeed * size) { nextRush = 0f; Enter(State.Charge); }
+                    // A target within 2.2 times size is charged at once.
+                    if ((target - here).magnitude < 2.2f * size) { nextRush = 0f; Enter(State.Charge); }
                     else if (inState > stalkFor)
                     {
                         nextRush = 0f;
@@ -517,9 +516,9 @@ namespace ValvaRel.Sharks
             turnRate = 75f;
             steepest = 35f;
             float inState = Time.time - stateSince;
-            // The circle radius shrinks from ChargeSpeed (7.5) to 4.5, times size, over the stalk.
+            // The circle radius shrinks from 7.5 to 4.5, times size, over the stalk.
             // Sizes under 0.6 count as 0.6.
-            float widest = Mathf.Lerp(ChargeSpeed, 4.5f, Mathf.Clamp01(inState / Mathf.Max(stalkFor, 0.1f))) * Mathf.Max(size, 0.6f);
+            float widest = Mathf.Lerp(7.5f, 4.5f, Mathf.Clamp01(inState / Mathf.Max(stalkFor, 0.1f))) * Mathf.Max(size, 0.6f);
             Vector3 away = here - target;
             // Just under the surface when the target is at it or on even passes; otherwise a little below the target.
             float under = preyAtSurface || passes % 2 == 0
@@ -857,9 +856,9 @@ namespace ValvaRel.Sharks
             animator.shake = thrashLeft > 0f ? Mathf.Sin(Time.time * 38f) * 16f * Mathf.Clamp01(thrashLeft / 0.25f) : 0f;
             animator.bend = Mathf.MoveTowards(animator.bend, Mathf.Clamp(turning / 70f, -1f, 1f), dt * 2.5f);
             float speed = body != null ? body.velocity.magnitude / Mathf.Max(size, 0.2f) : 0f;
-            // Two thresholds give a dead band: it switches to chase above DragSpeed (3.6) and back
+            // Two thresholds give a dead band: it switches to chase above 3.6 and back
             // to cruise below 2.8, so the clip does not flicker.
-            bool hurry = animator.Swimming == "chase" ? speed > 2.8f : speed > DragSpeed;
+            bool hurry = animator.Swimming == "chase" ? speed > 2.8f : speed > 3.6f;
             animator.Swim(hurry ? "chase" : "cruise", 0.6f);
             float tailRate = hurry ? speed / ChaseAnimSpeed : speed / CruiseAnimSpeed;
             animator.Update(dt, Mathf.Clamp(tailRate, 0.55f, 2.2f));
@@ -1496,7 +1495,7 @@ namespace ValvaRel.Sharks
                 return;
             }
             float speed = netSpeed / Mathf.Max(size, 0.2f);
-            bool hurry = animator.Swimming == "chase" ? speed > 2.8f : speed > DragSpeed;
+            bool hurry = animator.Swimming == "chase" ? speed > 2.8f : speed > 3.6f;
             animator.Swim(hurry ? "chase" : "cruise", 0.6f);
             float tailRate = hurry ? speed / ChaseAnimSpeed : speed / CruiseAnimSpeed;
             animator.Update(dt, Mathf.Clamp(tailRate, 0.55f, 2.2f));
