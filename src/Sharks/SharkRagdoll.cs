@@ -20,7 +20,7 @@ public static class SharkRagdoll
     /// </summary>
     private const float Longest = 45f;
     /// <summary>
-    /// Unused here: the follow rate below is written out as 16 in the code.
+    /// How fast the view follows the limp head, per second.
     /// </summary>
     private const float Follow = 16f;
 
@@ -195,7 +195,7 @@ public static class SharkRagdoll
             var wanted = head.rotation * eyeTurn;
             // Example: at 90 frames a second, 1 - e^(-16/90) is about 0.16, so each frame closes
             // about a sixth of the gap, whatever the frame rate.
-            view = Quaternion.Slerp(view, wanted, 1f - Mathf.Exp(-16f * Time.deltaTime));
+            view = Quaternion.Slerp(view, wanted, 1f - Mathf.Exp(-Follow * Time.deltaTime));
             Place(room, headset, head.position + head.rotation * eyeAt, view);
         }
         catch (Exception e)
