@@ -296,16 +296,16 @@ namespace ValvaRel.Sharks
 
 				for (int i = 0; i < bendBones.Length; i++)
 				{
-					var degrees = bendBones[i].Item2 * bend;
+					var degrees = bendBones[i].degrees * bend;
 
-					if (bendBones[i].Item2 > 0f)
+					if (bendBones[i].degrees > 0f)
 					{
 						// Shake only moves bones with positive degrees, the spine and head, scaled
 						// so a 9-degree bone takes the full shake.
-						degrees += shake * bendBones[i].Item2 / 9f;
+						degrees += shake * bendBones[i].degrees / 9f;
 					}
 
-					var bone = bendBones[i].Item1;
+					var bone = bendBones[i].bone;
 					bone.rotation = Quaternion.AngleAxis(degrees, up) * bone.rotation;
 				}
 			}
