@@ -92,16 +92,16 @@ namespace ValvaRel.Sharks
 			// No emission over time: particles only come from Emit.
 			emission.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
 
-			var looker = holder.GetComponent<ParticleSystemRenderer>();
-			looker.renderMode = ParticleSystemRenderMode.Billboard;
-			looker.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-			looker.receiveShadows = false;
+			var renderer = holder.GetComponent<ParticleSystemRenderer>();
+			renderer.renderMode = ParticleSystemRenderMode.Billboard;
+			renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+			renderer.receiveShadows = false;
 
 			var material = Materials.Unlit(Puff(), 3000);
 
 			if (material != null)
 			{
-				looker.sharedMaterial = material;
+				renderer.sharedMaterial = material;
 			}
 
 			// The cloud grows over its life and its alpha fades in quickly
