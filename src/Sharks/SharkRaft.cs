@@ -113,7 +113,7 @@ public static class SharkRaft
 
         // never take a shark apart, and never take the player apart either
         var player = BoneLib.Player.RigManager;
-        var player_transform = player != null ? player.transform : null;
+        var playerTransform = player != null ? player.transform : null;
         // A joint without a Rigidbody on its own object, without a connected body, or joined to
         // itself is left out, since there would be no pair of pieces to follow.
         foreach (var joint in Object.FindObjectsOfType<Joint>())
@@ -130,7 +130,7 @@ public static class SharkRaft
                 continue;
             }
 
-            if (player_transform != null && (a.transform.IsChildOf(player_transform) || b.transform.IsChildOf(player_transform)))
+            if (playerTransform != null && (a.transform.IsChildOf(playerTransform) || b.transform.IsChildOf(playerTransform)))
             {
                 continue;
             }

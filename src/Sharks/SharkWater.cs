@@ -42,16 +42,16 @@ public class Pool
     /// </summary>
     public Vector3 Inside(Vector3 point, float margin, float under)
     {
-        var half_x = Mathf.Max(size.x * 0.5f - margin, 0f);
-        var half_z = Mathf.Max(size.z * 0.5f - margin, 0f);
+        var halfX = Mathf.Max(size.x * 0.5f - margin, 0f);
+        var halfZ = Mathf.Max(size.z * 0.5f - margin, 0f);
         var bottom = Bottom + margin;
         // When the depth asked for is more than the room left above the floor, the top is held at
         // the floor, so the clamp always has a valid range.
         var top = Mathf.Max(Top - under, bottom);
         return new Vector3(
-            Mathf.Clamp(point.x, centre.x - half_x, centre.x + half_x),
+            Mathf.Clamp(point.x, centre.x - halfX, centre.x + halfX),
             Mathf.Clamp(point.y, bottom, top),
-            Mathf.Clamp(point.z, centre.z - half_z, centre.z + half_z));
+            Mathf.Clamp(point.z, centre.z - halfZ, centre.z + halfZ));
     }
 
     /// <summary>Distance across the water, not the depth: zero anywhere over or under it.</summary>

@@ -149,11 +149,11 @@ public static class JointFirm
             group[b] = b;
         }
 
-        var root_a = Root(a);
-        var root_b = Root(b);
-        if (root_a != root_b)
+        var rootA = Root(a);
+        var rootB = Root(b);
+        if (rootA != rootB)
         {
-            group[root_a] = root_b;
+            group[rootA] = rootB;
         }
     }
 
@@ -204,27 +204,27 @@ public static class JointFirm
             }
 
             var other = joint.connectedBody;
-            float scale_a = 1f;
-            float scale_b = 1f;
+            float scaleA = 1f;
+            float scaleB = 1f;
             if (Moving(firm.body) && Moving(other))
             {
                 // Both ends are moving, so Join put them in the same group and Weigh gave that
                 // group a heaviest entry.
                 var most = heaviest[Root(firm.body.GetInstanceID())];
-                scale_a = Scale(firm.body.mass, most);
-                scale_b = Scale(other.mass, most);
+                scaleA = Scale(firm.body.mass, most);
+                scaleB = Scale(other.mass, most);
             }
 
             // A mass scale is written only when it moves by more than 1%, so the joint is not
             // touched every step for changes too small to matter.
-            if (Mathf.Abs(joint.massScale - scale_a) > scale_a * 0.01f)
+            if (Mathf.Abs(joint.massScale - scaleA) > scaleA * 0.01f)
             {
-                joint.massScale = scale_a;
+                joint.massScale = scaleA;
             }
 
-            if (Mathf.Abs(joint.connectedMassScale - scale_b) > scale_b * 0.01f)
+            if (Mathf.Abs(joint.connectedMassScale - scaleB) > scaleB * 0.01f)
             {
-                joint.connectedMassScale = scale_b;
+                joint.connectedMassScale = scaleB;
             }
         }
     }
