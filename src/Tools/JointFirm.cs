@@ -126,10 +126,9 @@ public static class JointFirm
 
     private static int Root(int id)
     {
-        int parent;
         // Roots are not compressed as they are found; the groups are rebuilt from nothing every
         // step, so chains stay short.
-        while (group.TryGetValue(id, out parent) && parent != id)
+        while (group.TryGetValue(id, out int parent) && parent != id)
         {
             id = parent;
         }
@@ -232,8 +231,7 @@ public static class JointFirm
     private static void Weigh(Rigidbody body)
     {
         var root = Root(body.GetInstanceID());
-        float most;
-        if (!heaviest.TryGetValue(root, out most) || body.mass > most)
+        if (!heaviest.TryGetValue(root, out float most) || body.mass > most)
         {
             heaviest[root] = body.mass;
         }

@@ -241,9 +241,8 @@ namespace ValvaRel.Zombies
         /// <summary>A random clip of the given kind, or nothing if there is none.</summary>
         public AudioClip Sound(string kind)
         {
-            AudioClip[] group;
             // A kind never loaded and a kind whose files were all missing both give null.
-            if (!sounds.TryGetValue(kind, out group) || group.Length == 0)
+            if (!sounds.TryGetValue(kind, out AudioClip[] group) || group.Length == 0)
             {
                 return null;
             }
