@@ -25,7 +25,7 @@ namespace ValvaRel.Zombies
         private Texture2D[] textures;
         private Texture2D[] shineMaps;
         private Texture2D[] glowMaps;
-        private Texture2D[] detailMaps;
+        private Texture2D[] normalMaps;
         private Material[] materials;
         private bool loaded;
         private bool failed;
@@ -78,8 +78,8 @@ namespace ValvaRel.Zombies
                 textures = new Texture2D[materialNames.Length];
                 shineMaps = new Texture2D[materialNames.Length];
                 glowMaps = new Texture2D[materialNames.Length];
-                detailMaps = new Texture2D[materialNames.Length];
-                bool anyDetailMap = false;
+                normalMaps = new Texture2D[materialNames.Length];
+                bool anyNormalMap = false;
                 for (int i = 0; i < materialNames.Length; i++)
                 {
                     textures[i] = AssetFiles.ReadTexture(System.IO.Path.Combine(folder, materialNames[i] + ".png"), false);
@@ -87,12 +87,12 @@ namespace ValvaRel.Zombies
                     // false for colour and emission maps.
                     shineMaps[i] = AssetFiles.ReadTexture(System.IO.Path.Combine(folder, materialNames[i] + "_mas.png"), true);
                     glowMaps[i] = AssetFiles.ReadTexture(System.IO.Path.Combine(folder, materialNames[i] + "_e.png"), false);
-                    detailMaps[i] = AssetFiles.ReadTexture(System.IO.Path.Combine(folder, materialNames[i] + "_n.png"), true);
-                    anyDetailMap = anyDetailMap || detailMaps[i] != null;
+                    normalMaps[i] = AssetFiles.ReadTexture(System.IO.Path.Combine(folder, materialNames[i] + "_n.png"), true);
+                    anyNormalMap = anyNormalMap || normalMaps[i] != null;
                 }
                 // Tangents are only computed when at least one material has a normal map, since
                 // only normal mapping uses them.
-                if (anyDetailMap)
+                if (anyNormalMap)
                 {
                     // This needs the normals and UVs already set by ReadSkin.
                     mesh.RecalculateTangents();
@@ -215,9 +215,9 @@ namespace ValvaRel.Zombies
                     m.SetTexture("_MetallicGlossMap", shineMaps[i]);
                     m.EnableKeyword("_METALLICSPECGLOSSMAP");
                 }
-                if (detailMaps[i] != null && m.HasProperty("_BumpMap"))
+                if (normalMaps[i] != null && m.HasProperty("_BumpMap"))
                 {
-                    m.SetTexture("_BumpMap", detailMaps[i]);
+                    m.SetTexture("_BumpMap", normalMaps[i]);
                     m.EnableKeyword("_NORMALMAP");
                 }
                 if (glowMaps[i] != null && m.HasProperty("_EmissionMap"))
