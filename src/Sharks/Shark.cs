@@ -284,7 +284,7 @@ namespace ValvaRel.Sharks
             bool after = state == State.Bite || state == State.Drag
                 || (state == State.Breach && breachPhase > 0);
             // While biting or dragging it keeps to the one it has; otherwise the nearest, favouring the last one.
-            Rigidbody body = null, legs = null;
+            Rigidbody chest = null, pelvis = null;
             SharkPlayer who = default;
             float best = float.MaxValue;
             foreach (var candidate in Everyone())
@@ -292,28 +292,28 @@ namespace ValvaRel.Sharks
                 if (candidate.rig == null) continue;
                 // While committed, only the rig it already chose may be picked.
                 if (after && preyRig != null && candidate.rig != preyRig) continue;
-                if (!PlayerParts(candidate.rig.physicsRig, out Rigidbody torso, out Rigidbody feet)) continue;
+                if (!PlayerParts(candidate.rig.physicsRig, out Rigidbody candidateChest, out Rigidbody candidatePelvis)) continue;
                 // Players count only while their pelvis is inside the pool.
-                if (!pool.Holds(feet.position, 0f)) continue;
+                if (!pool.Holds(candidatePelvis.position, 0f)) continue;
                 // The current prey's squared distance is scaled by 0.4, so a new
                 // player has to be more than about 1.58 times closer to take over.
-                float d = (feet.position - here).sqrMagnitude
+                float d = (candidatePelvis.position - here).sqrMagnitude
                     * (candidate.rig == preyRig ? 0.4f : 1f);
                 if (d >= best) continue;
-                best = d; who = candidate; body = torso; legs = feet;
+                best = d; who = candidate; chest = candidateChest; pelvis = candidatePelvis;
             }
-            if (legs == null) return false;
+            if (pelvis == null) return false;
             preyRig = who.rig; preyId = who.id; preyLocal = who.local;
             PlayerLegs(preyRig.physicsRig, out Rigidbody left, out Rigidbody right);
             Rigidbody nearer = left != null && right != null
                 ? ((left.position - here).sqrMagnitude < (right.position - here).sqrMagnitude ? left : right)
                 : (left != null ? left : right);
             // With no lower leg it aims 0.45 below the pelvis.
-            point = nearer != null ? nearer.position : legs.position + Vector3.down * 0.45f;
-            velocity = legs.velocity;
+            point = nearer != null ? nearer.position : pelvis.position + Vector3.down * 0.45f;
+            velocity = pelvis.velocity;
             // The prey counts as at the surface when its chest is within 0.45 of the top of the
             // water.
-            preyAtSurface = body.position.y > pool.Top - 0.45f;
+            preyAtSurface = chest.position.y > pool.Top - 0.45f;
             return true;
         }
 
